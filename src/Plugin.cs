@@ -77,6 +77,8 @@ namespace VAP
 			configEnemyVessel = Config.Bind<bool>("Enemy On Hit Cards to Board", "Enemy Ants On Hit", false, "True sends copy of card to queue when hit");
 			configEnemySniper = Config.Bind<int>("Enemy Ability Active", "Enemy Sniper", 2, "0 attacks directly down, 1 attacks player's card with highest attack, 2 attacks lowest health, 3 attacks highest health, 4 aims for empty slot");
 			configEnemySentry = Config.Bind<bool>("Sentry Tweaks", "Bifurcated Sentry", false, "True triggers Sentry only where bifurcated aims. Trifurcated, AttackAll also affect sentry");
+			configBrittleSentry = Config.Bind<bool>("Sentry Tweaks", "Brittle Sentry", false, "True makes a brittle sentry attack the moving card and then break");
+			configBrittleSentryValue = configBrittleSentry.Value;
 			configSniperAI = Config.Bind<string>("Special Snipers", "Sniper Style for specific Cards", "NevMechaSniperBot-3, DBDTheHuntress-1", "Cards with special targetting. Ex: NevMechaSniperBot-3, DBDTheHuntress-1");
 			configEnemySentryPersistant = Config.Bind<bool>("Special Snipers", "Sniper aiming for empty slots always attacks", true, "If there are no empty slots for sniper to attack, false doesn't attack, true attacks by default method");
 			string[] snipers = configSniperAI.Value.ToString().Split(',');
@@ -117,10 +119,9 @@ namespace VAP
 										// The last character of the entry, minus the character
 										// code of '0', gives the style digit. For
 										// "NevMechaSniperBot-3" the last character is '3', and 51
-										// - 48 gives 3. A letter there gives a value of 4 or more,
-										// which is ignored. Only the final digit is read, so style
-										// 4 cannot be chosen per card this way.
-										if(card.ElementAt(card.Count() - 1) - 48 < 4)
+										// - 48 gives 3. A letter there gives a value above 4,
+										// which is ignored. Only the final digit is read.
+										if(card.ElementAt(card.Count() - 1) - 48 < 5)
 										{
 											sniperAI = card.ElementAt(card.Count() - 1)- 48;
 										}
@@ -216,20 +217,20 @@ namespace VAP
 										CardSlot target = new CardSlot();
 										for(int j = 0; j < boardCols; j++)
 										{
-											// This only matches a live card in one of the first
-											// boardCols slots, so style 4's empty slot never leads
-											// to an attack here.
-											if(BoardManager.Instance.GetSlots(true).ElementAt(j).Card != null && !BoardManager.Instance.GetSlots(true).ElementAt(j).Card.Dead && BoardManager.Instance.GetSlots(true).ElementAt(j).Equals(oppSlots[playerTarget]))
+											// This matches a live card, or style 4's empty slot, in
+											// one of the first boardCols slots.
+											if(BoardManager.Instance.GetSlots(true).ElementAt(j).Card?.Dead != true && BoardManager.Instance.GetSlots(true).ElementAt(j).Equals(oppSlots[playerTarget]))
 											{
 												target = BoardManager.Instance.GetSlots(true).ElementAt(j);
 												target.Card = BoardManager.Instance.GetSlots(true).ElementAt(j).Card;
 												// dmgMap adds up sniper damage dealt to each slot
 												// during this combat. Once the total reaches the
-												// card's health, later passes skip that slot, so no
-												// hits are wasted on a card that is already doomed.
+												// card's health, or the slot is empty, later passes
+												// skip that slot, so no hits are wasted on a card
+												// that is already doomed.
 												if(dmgMap.ContainsKey(BoardManager.Instance.GetSlots(true).ElementAt(j)))
 												{
-													if(dmgMap[BoardManager.Instance.GetSlots(true).ElementAt(j)] < BoardManager.Instance.GetSlots(true).ElementAt(j).Card.Health)
+													if(dmgMap[BoardManager.Instance.GetSlots(true).ElementAt(j)] < BoardManager.Instance.GetSlots(true).ElementAt(j).Card?.Health)
 													{
 														int tmp = dmgMap[BoardManager.Instance.GetSlots(true).ElementAt(j)] + __instance.Attack;
 														dmgMap.Remove(BoardManager.Instance.GetSlots(true).ElementAt(j));
@@ -378,9 +379,7 @@ namespace VAP
 				List<List<CardInfo>> Plan = (List<List<CardInfo>>)turnPlan.GetValue(__instance);
 				int num = (int)numTurnsTaken.GetValue(__instance);
 				
-				// The loop inserts at every null entry of every remaining turn. Each insert shifts
-				// that null to a later index, so it is found again, and this inner loop does not
-				// end while a null remains.
+				// The card goes in at the first null entry of the remaining turns.
 				if(num < Plan.Count)
 				{
 					for(int i = num; i < Plan.Count; i++)
@@ -390,6 +389,7 @@ namespace VAP
 							if(Plan.ElementAt(i).ElementAt(j) == null)
 							{
 								Plan.ElementAt(i).Insert(j, newCard);
+								return true;
 							}
 						}
 					}
@@ -656,7 +656,7 @@ namespace VAP
                 if (card.Info.name != "GoldNugget")
 				{
 					pickaxe = false;
-					if(card.HasAbility(Ability.DrawCopyOnDeath))
+					if(card.Info.HasAbility(Ability.DrawCopyOnDeath))
 					{
 						if (cardMap.ContainsKey(card.GetComponentInChildren<DrawCopyOnDeath>().transform.position))
                             cardMap.Remove(card.GetComponentInChildren<DrawCopyOnDeath>().transform.position);
@@ -875,9 +875,8 @@ namespace VAP
 								List<CardSlot> attackSlots = BoardManager.Instance.GetAdjacentSlots(tmp.opposingSlot);
 								if(attackSlots.Count > 0 && otherCard.Slot == attackSlots.First())
 								{
-									// configBrittleSentryValue stays false in the shown code, so
-									// this branch, which attacks and then breaks the brittle card,
-									// never runs.
+									// With "Brittle Sentry" on, a brittle sentry attacks and then
+									// breaks.
 									if (configBrittleSentryValue && tmp.Card.HasAbility(Ability.Brittle))
 									{
 										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(tmp, otherCard.Slot, 0.1f));
