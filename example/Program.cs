@@ -48,7 +48,7 @@ Print("the player's cards");
 
 turns.IsPlayerTurn = turns.IsPlayerMainPhase = false;
 Play(Card("Fecund", 1, 2, Ability.DrawCopy), 0);
-Play(Card("Sniper", 1, 3, Ability.Sniper), 1);
+Play(Card("Marksman", 1, 3, Ability.Sniper), 1);
 Play(Card("Hive", 0, 3, Ability.BeesOnHit), 2);
 Play(Card("Undying", 1, 1, Ability.DrawCopyOnDeath), 3);
 Print("the opponent resolves a sniper, a Fecundity card, a BeesOnHit card and an Undying card");
