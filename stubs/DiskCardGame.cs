@@ -292,6 +292,7 @@ namespace DiskCardGame
 		public IEnumerator SlotAttackSlot(CardSlot attackingSlot, CardSlot opposingSlot, float waitAfter)
 		{
 			PlayableCard attacker = attackingSlot.Card;
+			// The attack's animation takes a frame.
 			yield return null;
 			if(opposingSlot.Card != null)
 			{
