@@ -43,6 +43,7 @@ namespace VAP
         public static Dictionary<Vector3, CardInfo> cardMap = new Dictionary<Vector3, CardInfo>();
         public static Dictionary<Vector3, Boolean> slotMap = new Dictionary<Vector3, Boolean>();
         public static Dictionary<CardSlot, int> dmgMap = new Dictionary<CardSlot, int>();
+        public static List<PlayableCard> snipersAttacked = new List<PlayableCard>();
         private static string baseLoc;
 		internal static ConfigEntry<bool> configEnemyUndying;
 		internal static ConfigEntry<bool> configEnemyRandom;
@@ -110,10 +111,9 @@ namespace VAP
 							{
 								for(int i = 0; i < configSniperList.Count; i++)
 								{
-									// The card name is matched as a substring of the whole entry.
-									// A short card name can therefore match a longer entry, and
-									// when several entries match, the last one wins.
-									if(configSniperList.ElementAt(i).Contains(__instance.Info.name))
+									// The entry must start with the card name and a dash. When
+									// several entries match, the last one wins.
+									if(configSniperList.ElementAt(i).StartsWith(__instance.Info.name + "-"))
 									{
 										string card = configSniperList.ElementAt(i);
 										// The last character of the entry, minus the character
@@ -129,9 +129,11 @@ namespace VAP
 								}
 							}
 							// A style above -1 from the list overrides the global setting, even
-							// when the global setting is 0 (attack straight down).
-							if(configEnemySniper.Value > 0 || sniperAI > -1)
+							// when the global setting is 0 (attack straight down). A sniper aims
+							// once per combat, however often the game asks.
+							if((configEnemySniper.Value > 0 || sniperAI > -1) && !snipersAttacked.Contains(__instance))
 							{
+								snipersAttacked.Add(__instance);
 								if(sniperAI < 0)
 								{
 									sniperAI = configEnemySniper.Value;
@@ -236,7 +238,9 @@ namespace VAP
 														dmgMap.Remove(BoardManager.Instance.GetSlots(true).ElementAt(j));
 														dmgMap.Add(BoardManager.Instance.GetSlots(true).ElementAt(j), tmp);
 														// With multiple strikes, the 0.1 delay staggers the
-														// queued attacks.
+														// queued attacks. The flag is cleared first so that
+														// an earlier pass's flag does not cancel this attack.
+														sniperAttacking = false;
 														BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(__instance.Slot, target, splitAttack > 1 ? 0.1f : 0.0f));
 														// This flag makes the next SlotAttackSlot call be
 														// skipped by the prefix further down. The vanilla
@@ -248,6 +252,7 @@ namespace VAP
 												else
 												{
 													dmgMap.Add(BoardManager.Instance.GetSlots(true).ElementAt(j), __instance.Attack);
+													sniperAttacking = false;
 													BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(__instance.Slot, target, splitAttack > 1 ? 0.1f : 0.0f));
 													sniperAttacking = true;
 												}
@@ -612,6 +617,7 @@ namespace VAP
 				queueHasEater = false;
 				cardQueue.Clear();
                 dmgMap.Clear();
+                snipersAttacked.Clear();
 			}
 			[HarmonyPatch(typeof(Opponent), "ClearQueue")]
 			public static void Prefix(Opponent __instance)
@@ -622,6 +628,7 @@ namespace VAP
 				cardQueue.Clear();
 				recentlyQueued.Clear();
                 dmgMap.Clear();
+                snipersAttacked.Clear();
             }
 			[HarmonyPatch(typeof(LeshyBossOpponent), "ActivateProspector")]
 			public static void Prefix(LeshyBossOpponent __instance)
@@ -732,6 +739,7 @@ namespace VAP
 				recentlyQueued.Clear();
 				newRespawns.Clear();
                 dmgMap.Clear();
+                snipersAttacked.Clear();
             }
 			[HarmonyPatch(typeof(TurnManager), "DoCombatPhase")]//clean up card queue
 			public static void Prefix(Boolean playerIsAttacker, TurnManager __instance)
@@ -744,8 +752,9 @@ namespace VAP
 				CardInfo card = ScriptableObject.CreateInstance<CardInfo>();
 				if(cardQueue.Count > 0)
 				{
-					// listCnt starts one above the count. The loop stops as soon as a pass places
-					// nothing, and it also stops once the queue empties.
+					// listCnt starts one above the count and takes the count at each placement. A
+					// taken lane is skipped; the loop stops once the queue empties, or if it grows
+					// while a card is placed.
 					listCnt = cardQueue.Count + 1;
 					for(int i = 0; i < lanes; i++)
 					{
@@ -760,11 +769,11 @@ namespace VAP
 					// Place untill no lanes are empty and we are not clearing the card queue
 					for(int i = 0; i < lanes && cardQueue.Count > 0 && cardQueue.Count < listCnt; i++)
 					{	
-						listCnt = cardQueue.Count;
 						card = cardQueue.First();
 						slot = BoardManager.Instance.OpponentSlotsCopy[arr[i]];
 						if(!recentlyQueued.Contains(arr[i]) && BoardManager.Instance.GetCardQueuedForSlot(slot) == null)
 						{
+							listCnt = cardQueue.Count;
 							BoardManager.Instance.StartCoroutine(TurnManager.Instance.Opponent.QueueCard(card, slot));
 							recentlyQueued.Add(arr[i]);
 							// After an eater is placed, queueHasEater is recomputed from the cards
@@ -867,7 +876,11 @@ namespace VAP
 								}
 							}
 						}
-						// If no owner was found, tmp.Card remains unset at this point.
+						// If no owner was found, the sentry does not fire.
+						if(tmp.Card == null)
+						{
+							return false;
+						}
 						if(tmp.Card.HasAbility(Ability.SplitStrike))
 						{
 							if(!tmp.Card.Dead && !otherCard.Dead)

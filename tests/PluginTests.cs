@@ -42,7 +42,8 @@ public class PluginTests : GameTest
 			NewBattle();
 			Set(Plugin.configEnemySniper, style);
 			PlayableCard[] cards = { Play(Card("Brute", 3, 3, false), 0), Play(Card("Wall", 1, 5, false), 1), Play(Card("Runt", 2, 2, false), 2) };
-			Play(Card(sniper, 1, 3, true, Ability.Sniper), 2);
+			// The game may ask more than once whether the card is a sniper; it still fires once.
+			Play(Card(sniper, 1, 3, true, Ability.Sniper), 2).HasAbility(Ability.Sniper);
 			Run(Turns.DoCombatPhase(false));
 			Assert.Equal(new[] { 3, 5, 2 }.Select((health, i) => i == lane ? health - 1 : health), cards.Select(card => card.Health));
 			Assert.Equal(lane == 3 ? 1 : 0, CombatPhaseManager.Instance.DirectDamage);
@@ -50,7 +51,7 @@ public class PluginTests : GameTest
 	}
 
 	[Fact]
-	public void TriStrikeSniperSpendsNoPassOnADoomedCard()
+	public void SplitAndTriStrikeSnipersHitOnEachPassButSpendNoneOnADoomedCard()
 	{
 		Set(Plugin.configEnemySniper, 2);
 		PlayableCard runt = Play(Card("Runt", 0, 1, false), 0);
@@ -61,6 +62,12 @@ public class PluginTests : GameTest
 		Assert.Equal(5, wall.Health);
 		Assert.Equal(0, CombatPhaseManager.Instance.DirectDamage);
 		Assert.Equal(2, Plugin.dmgMap[Board.PlayerSlotsCopy[0]]);
+
+		NewBattle();
+		PlayableCard giant = Play(Card("Giant", 0, 5, false), 1);
+		Play(Card("Sniper", 1, 3, true, Ability.Sniper, Ability.SplitStrike), 0);
+		Run(Turns.DoCombatPhase(false));
+		Assert.Equal(3, giant.Health);
 	}
 
 	[Fact]
@@ -232,6 +239,11 @@ public class PluginTests : GameTest
 		PlayableCard mover = Play(Card("Mover", 0, 3, true), 0);
 		Assert.True(brittle.Dead);
 		Assert.Equal(1, mover.Health);
+
+		// On its own side's turn a sentry finds no owner across the board and holds fire.
+		NewBattle();
+		Play(Card("Sentry", 0, 9, true, Ability.Sentry), 0);
+		Assert.Equal(2, Play(Card("Mover", 0, 2, true), 1).Health);
 	}
 
 	[Fact]
@@ -271,6 +283,16 @@ public class PluginTests : GameTest
 		Play(Card("Fecund", 1, 2, true, Ability.DrawCopy), 1);
 		Assert.Equal(new[] { "Brood", "Fecund" }, Queued.OrderBy(name => name));
 		Assert.Empty(Waiting);
+
+		// With three lanes taken, combat still finds the free one, whichever lane it tries first.
+		for(int round = 0; round < 8; round++)
+		{
+			NewBattle();
+			Enumerable.Range(0, 3).ToList().ForEach(lane => QueueImmediate(CardLoader.GetCardByName("Bee")));
+			Plugin.cardQueue.Add(CardLoader.GetCardByName("Ant"));
+			Run(Turns.DoCombatPhase(false));
+			Assert.Empty(Waiting);
+		}
 	}
 
 	[Fact]
