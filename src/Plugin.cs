@@ -138,15 +138,15 @@ namespace VAP
 								{
 									sniperAI = configEnemySniper.Value;
 								}
-								List<CardSlot> oppSlots = BoardManager.Instance.PlayerSlotsCopy;
+								List<CardSlot> playerSlots = BoardManager.Instance.PlayerSlotsCopy;
 								int playerTarget = -1;
 								int splitAttack = 1;
 								// These values are starting bounds for the scans below. A card
 								// with 20 or more health is never picked as lowest health. A card
 								// with 0 attack is never picked as highest attack.
-								int health = 20;
-								int attack = -1;
-								int scorch = 0;
+								int lowestHealth = 20;
+								int highestHealth = -1;
+								int highestAttack = 0;
 								// This ranks empty slots: 0 is the slot directly opposite, 1 is a
 								// slot opposite a neighbour, 2 is any other empty slot, and 9
 								// means none found yet. A lower rank is never replaced by a higher
@@ -164,37 +164,37 @@ namespace VAP
 								// splitAttack, which grants one more pass with a different style.
 								for(int i = 0; i < splitAttack; i++)
 								{
-									for(int j = 0; j < oppSlots.Count; j++)
+									for(int j = 0; j < playerSlots.Count; j++)
 									{
-										if(oppSlots[j] != null && oppSlots[j].Card != null)
+										if(playerSlots[j] != null && playerSlots[j].Card != null)
 										{
-											if(sniperAI == 1 && oppSlots[j].Card.Attack > scorch)
+											if(sniperAI == 1 && playerSlots[j].Card.Attack > highestAttack)
 											{
-												scorch = oppSlots[j].Card.Attack;
+												highestAttack = playerSlots[j].Card.Attack;
 												playerTarget = j;
 											}
-											if(sniperAI == 2 && oppSlots[j].Card.Health < health)
+											if(sniperAI == 2 && playerSlots[j].Card.Health < lowestHealth)
 											{
-												health = oppSlots[j].Card.Health;
+												lowestHealth = playerSlots[j].Card.Health;
 												playerTarget = j;
 											}
-											if(sniperAI == 3 && oppSlots[j].Card.Health > attack)
+											if(sniperAI == 3 && playerSlots[j].Card.Health > highestHealth)
 											{
-												attack = oppSlots[j].Card.Health;
+												highestHealth = playerSlots[j].Card.Health;
 												playerTarget = j;
 											}
 										}
-										else if(sniperAI == 4 && oppSlots[j].Card == null)
+										else if(sniperAI == 4 && playerSlots[j].Card == null)
 										{
-											List<CardSlot> ourSlots = BoardManager.Instance.GetAdjacentSlots(__instance.Slot);
-											if(__instance.Slot.opposingSlot == oppSlots[j])
+											List<CardSlot> adjacentSlots = BoardManager.Instance.GetAdjacentSlots(__instance.Slot);
+											if(__instance.Slot.opposingSlot == playerSlots[j])
 											{
 												empty = 0;
 												playerTarget = j;
 											}
-											else if(empty != 0 && ourSlots.Count > 0)
+											else if(empty != 0 && adjacentSlots.Count > 0)
 											{
-												if(ourSlots.ElementAt(0).opposingSlot == oppSlots[j] || ourSlots.ElementAt(ourSlots.Count - 1).opposingSlot == oppSlots[j])
+												if(adjacentSlots.ElementAt(0).opposingSlot == playerSlots[j] || adjacentSlots.ElementAt(adjacentSlots.Count - 1).opposingSlot == playerSlots[j])
 												{
 													empty = 1;
 													playerTarget = j;
@@ -221,7 +221,7 @@ namespace VAP
 										{
 											// This matches a live card, or style 4's empty slot, in
 											// one of the first boardCols slots.
-											if(BoardManager.Instance.GetSlots(true).ElementAt(j).Card?.Dead != true && BoardManager.Instance.GetSlots(true).ElementAt(j).Equals(oppSlots[playerTarget]))
+											if(BoardManager.Instance.GetSlots(true).ElementAt(j).Card?.Dead != true && BoardManager.Instance.GetSlots(true).ElementAt(j).Equals(playerSlots[playerTarget]))
 											{
 												target = BoardManager.Instance.GetSlots(true).ElementAt(j);
 												target.Card = BoardManager.Instance.GetSlots(true).ElementAt(j).Card;
