@@ -58,7 +58,7 @@ namespace VAP
 		internal static ConfigEntry<bool> configBrittleSentry;
         internal static ConfigEntry<bool> configBonelessTerrain;
 		internal static ConfigEntry<bool> configEnemyCorpseEater;
-		internal static ConfigEntry<bool> configEnemySentryPersistant;
+		internal static ConfigEntry<bool> configEnemySniperPersistent;
 		internal static ConfigEntry<string> configEnemyVesselOnHit;
 		internal static ConfigEntry<string> configSniperAI;
 		internal static ConfigEntry<int> configEnemySniper;
@@ -81,7 +81,7 @@ namespace VAP
 			configBrittleSentry = Config.Bind<bool>("Sentry Tweaks", "Brittle Sentry", false, "True makes a brittle sentry attack the moving card and then break");
 			configBrittleSentryValue = configBrittleSentry.Value;
 			configSniperAI = Config.Bind<string>("Special Snipers", "Sniper Style for specific Cards", "NevMechaSniperBot-3, DBDTheHuntress-1", "Cards with special targetting. Ex: NevMechaSniperBot-3, DBDTheHuntress-1");
-			configEnemySentryPersistant = Config.Bind<bool>("Special Snipers", "Sniper aiming for empty slots always attacks", true, "If there are no empty slots for sniper to attack, false doesn't attack, true attacks by default method");
+			configEnemySniperPersistent = Config.Bind<bool>("Special Snipers", "Sniper aiming for empty slots always attacks", true, "If there are no empty slots for sniper to attack, false doesn't attack, true attacks by default method");
 			string[] snipers = configSniperAI.Value.ToString().Split(',');
 			foreach(string s in snipers)
 			{
@@ -261,12 +261,12 @@ namespace VAP
 											}
 										}
 									}
-									else if(configEnemySentryPersistant.Value && sniperAI == 4 && configEnemySniper.Value != 4)
+									else if(configEnemySniperPersistent.Value && sniperAI == 4 && configEnemySniper.Value != 4)
 									{
 										sniperAI = configEnemySniper.Value;
 										splitAttack = splitAttack + 1;
 									}
-									else if(configEnemySentryPersistant.Value && sniperAI != 4 && configEnemySniper.Value != 4)
+									else if(configEnemySniperPersistent.Value && sniperAI != 4 && configEnemySniper.Value != 4)
 									{
 										sniperAI = 4;
 										splitAttack = splitAttack + 1;

@@ -86,7 +86,7 @@ public class PluginTests : GameTest
 		foreach(bool persistent in new[] { true, false })
 		{
 			NewBattle();
-			Set(Plugin.configEnemySentryPersistant, persistent);
+			Set(Plugin.configEnemySniperPersistent, persistent);
 			Set(Plugin.configEnemySniper, 1);
 			PlayableCard[] cards = Enumerable.Range(0, 4).Select(lane => Play(Card("Wall", lane == 2 ? 3 : 1, 5, false), lane)).ToArray();
 			Play(Card("Stalker", 1, 3, true, Ability.Sniper), 0);
