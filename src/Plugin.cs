@@ -116,14 +116,13 @@ namespace VAP
 									if(configSniperList.ElementAt(i).StartsWith(__instance.Info.name + "-"))
 									{
 										string card = configSniperList.ElementAt(i);
-										// The last character of the entry, minus the character
-										// code of '0', gives the style digit. For
-										// "NevMechaSniperBot-3" the last character is '3', and 51
-										// - 48 gives 3. A letter there gives a value above 4,
-										// which is ignored. Only the final digit is read.
-										if(card.ElementAt(card.Count() - 1) - 48 < 5)
+										// The last character of the entry, minus '0', gives the
+										// style digit. For "NevMechaSniperBot-3" that is 3. A
+										// letter there gives a value above 4, which is ignored.
+										// Only the final digit is read.
+										if(card.ElementAt(card.Count() - 1) - '0' < 5)
 										{
-											sniperAI = card.ElementAt(card.Count() - 1)- 48;
+											sniperAI = card.ElementAt(card.Count() - 1) - '0';
 										}
 									}
 								}
@@ -450,7 +449,7 @@ namespace VAP
 						available.Add(cardQueue.First());
 						cardQueue.RemoveAt(0);
 						//if card queue exceed board size, move over to next row of turnplan
-						if(available.Count == 4)
+						if(available.Count == boardCols)
 						{
 							Plan.Add(available);
 							available = new List<CardInfo>();
