@@ -82,7 +82,7 @@ namespace VAP
 			configBrittleSentryValue = configBrittleSentry.Value;
 			configSniperAI = Config.Bind<string>("Special Snipers", "Sniper Style for specific Cards", "NevMechaSniperBot-3, DBDTheHuntress-1", "Cards with special targetting. Ex: NevMechaSniperBot-3, DBDTheHuntress-1");
 			configEnemySniperPersistent = Config.Bind<bool>("Special Snipers", "Sniper aiming for empty slots always attacks", true, "If there are no empty slots for sniper to attack, false doesn't attack, true attacks by default method");
-			string[] snipers = configSniperAI.Value.ToString().Split(',');
+			string[] snipers = configSniperAI.Value.Split(',');
 			foreach(string s in snipers)
 			{
 				configSniperList.Add(s.Trim());
@@ -994,18 +994,18 @@ namespace VAP
 				}
 				if(configEnemyFecundity.Value)
 				{
-					CardInfo card = (CardInfo) ScriptableObject.CreateInstance<CardInfo>();
+					CardInfo card = ScriptableObject.CreateInstance<CardInfo>();
 					if (cardMap.ContainsKey(__instance.transform.position))
 					{
 						card = cardMap[__instance.transform.position];
 						cardMap.Remove(__instance.transform.position);
 						if(configEnemyQueue.Value)
 						{
-							SendToQueue((CardInfo) card);
+							SendToQueue(card);
 						}
 						else
 						{
-							cardQueue.Add((CardInfo) card);
+							cardQueue.Add(card);
 						}
 					}
 				}
@@ -1021,11 +1021,11 @@ namespace VAP
 						CardInfo card = CardLoader.GetRandomChoosableCard(rand.Next(), CardTemple.Nature);
 						if(configEnemyQueue.Value)
 						{
-							SendToQueue((CardInfo) card);
+							SendToQueue(card);
 						}
 						else
 						{
-							cardQueue.Add((CardInfo) card);
+							cardQueue.Add(card);
 						}
 					}
 					return false;
@@ -1046,11 +1046,11 @@ namespace VAP
 							CardInfo card = CardLoader.GetRandomChoosableCard(rand.Next(), CardTemple.Nature);
 							if(configEnemyQueue.Value)
 							{
-								SendToQueue((CardInfo) card);
+								SendToQueue(card);
 							}
 							else
 							{
-								cardQueue.Add((CardInfo) card);
+								cardQueue.Add(card);
 							}
 						}
 						return false;
@@ -1066,18 +1066,18 @@ namespace VAP
 				{
 					if(configEnemyUndying.Value)
 					{
-						CardInfo card = (CardInfo) ScriptableObject.CreateInstance<CardInfo>();
+						CardInfo card = ScriptableObject.CreateInstance<CardInfo>();
 						if (cardMap.ContainsKey(__instance.transform.position))
 						{
 							card = cardMap[__instance.transform.position];
 							cardMap.Remove(__instance.transform.position);
 							if(configEnemyQueue.Value)
 							{
-								SendToQueue((CardInfo) card);
+								SendToQueue(card);
 							}
 							else
 							{
-								cardQueue.Add((CardInfo) card);
+								cardQueue.Add(card);
 							}
 						}
 					}
