@@ -844,7 +844,7 @@ namespace VAP
 					// card is being played or during nugget placement.
 					if(!activatingCard && !pickaxe && otherCard != null && otherCard.Slot != null)
 					{
-						CardSlot tmp = new CardSlot();
+						CardSlot sentrySlot = new CardSlot();
 						// The sentry owner is looked up on the side opposite the one whose turn it
 						// is, by matching the Sentry component's position.
 						if(!TurnManager.Instance.IsPlayerTurn && !TurnManager.Instance.IsPlayerMainPhase)
@@ -855,8 +855,8 @@ namespace VAP
 								{
 									if(BoardManager.Instance.PlayerSlotsCopy.ElementAt(i).Card.GetComponentInChildren<Sentry>().transform.position == __instance.transform.position)
 									{
-										tmp = BoardManager.Instance.PlayerSlotsCopy.ElementAt(i);
-										tmp.Card = BoardManager.Instance.PlayerSlotsCopy.ElementAt(i).Card;
+										sentrySlot = BoardManager.Instance.PlayerSlotsCopy.ElementAt(i);
+										sentrySlot.Card = BoardManager.Instance.PlayerSlotsCopy.ElementAt(i).Card;
 									}
 								}
 							}
@@ -869,40 +869,40 @@ namespace VAP
 								{
 									if(BoardManager.Instance.OpponentSlotsCopy.ElementAt(i).Card.GetComponentInChildren<Sentry>().transform.position == __instance.transform.position)
 									{
-										tmp = BoardManager.Instance.OpponentSlotsCopy.ElementAt(i);
-										tmp.Card = BoardManager.Instance.OpponentSlotsCopy.ElementAt(i).Card;
+										sentrySlot = BoardManager.Instance.OpponentSlotsCopy.ElementAt(i);
+										sentrySlot.Card = BoardManager.Instance.OpponentSlotsCopy.ElementAt(i).Card;
 									}
 								}
 							}
 						}
 						// If no owner was found, the sentry does not fire.
-						if(tmp.Card == null)
+						if(sentrySlot.Card == null)
 						{
 							return false;
 						}
-						if(tmp.Card.HasAbility(Ability.SplitStrike))
+						if(sentrySlot.Card.HasAbility(Ability.SplitStrike))
 						{
-							if(!tmp.Card.Dead && !otherCard.Dead)
+							if(!sentrySlot.Card.Dead && !otherCard.Dead)
 							{
-								List<CardSlot> attackSlots = BoardManager.Instance.GetAdjacentSlots(tmp.opposingSlot);
+								List<CardSlot> attackSlots = BoardManager.Instance.GetAdjacentSlots(sentrySlot.opposingSlot);
 								if(attackSlots.Count > 0 && otherCard.Slot == attackSlots.First())
 								{
 									// With "Brittle Sentry" on, a brittle sentry attacks and then
 									// breaks.
-									if (configBrittleSentryValue && tmp.Card.HasAbility(Ability.Brittle))
+									if (configBrittleSentryValue && sentrySlot.Card.HasAbility(Ability.Brittle))
 									{
-										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(tmp, otherCard.Slot, 0.1f));
-										BoardManager.Instance.StartCoroutine(tmp.Card.Die(false, null, true));
+										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(sentrySlot, otherCard.Slot, 0.1f));
+										BoardManager.Instance.StartCoroutine(sentrySlot.Card.Die(false, null, true));
 										sniperAttacking = true;
 										return false;
 									}
 									return true;
 								}else if(attackSlots.Count > 1 && otherCard.Slot == attackSlots.ElementAt(1))
 								{
-									if (configBrittleSentryValue && tmp.Card.HasAbility(Ability.Brittle))
+									if (configBrittleSentryValue && sentrySlot.Card.HasAbility(Ability.Brittle))
 									{
-										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(tmp, otherCard.Slot, 0.1f));
-										BoardManager.Instance.StartCoroutine(tmp.Card.Die(false, null, true));
+										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(sentrySlot, otherCard.Slot, 0.1f));
+										BoardManager.Instance.StartCoroutine(sentrySlot.Card.Die(false, null, true));
 										sniperAttacking = true;
 										return false;
 									}
@@ -912,38 +912,38 @@ namespace VAP
 							}
 							return false;
 						}
-						else if(tmp.Card.HasAbility(Ability.TriStrike) || tmp.Card.HasAbility(Ability.CellTriStrike) && ConduitCircuitManager.Instance.SlotIsWithinCircuit(tmp))
+						else if(sentrySlot.Card.HasAbility(Ability.TriStrike) || sentrySlot.Card.HasAbility(Ability.CellTriStrike) && ConduitCircuitManager.Instance.SlotIsWithinCircuit(sentrySlot))
 						{
-							if(!tmp.Card.Dead && !otherCard.Dead)
+							if(!sentrySlot.Card.Dead && !otherCard.Dead)
 							{
-								if(otherCard.Slot == tmp.opposingSlot)
+								if(otherCard.Slot == sentrySlot.opposingSlot)
 								{
-									if (configBrittleSentryValue && tmp.Card.HasAbility(Ability.Brittle))
+									if (configBrittleSentryValue && sentrySlot.Card.HasAbility(Ability.Brittle))
 									{
-										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(tmp, otherCard.Slot, 0.1f));
-										BoardManager.Instance.StartCoroutine(tmp.Card.Die(false, null, true));
+										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(sentrySlot, otherCard.Slot, 0.1f));
+										BoardManager.Instance.StartCoroutine(sentrySlot.Card.Die(false, null, true));
 										sniperAttacking = true;
 										return false;
 									}
 									return true;
 								}
-								List<CardSlot> attackSlots = BoardManager.Instance.GetAdjacentSlots(tmp.opposingSlot);
+								List<CardSlot> attackSlots = BoardManager.Instance.GetAdjacentSlots(sentrySlot.opposingSlot);
 								if(attackSlots.Count > 0 && otherCard.Slot == attackSlots.First())
 								{
-									if (configBrittleSentryValue && tmp.Card.HasAbility(Ability.Brittle))
+									if (configBrittleSentryValue && sentrySlot.Card.HasAbility(Ability.Brittle))
 									{
-										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(tmp, otherCard.Slot, 0.1f));
-										BoardManager.Instance.StartCoroutine(tmp.Card.Die(false, null, true));
+										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(sentrySlot, otherCard.Slot, 0.1f));
+										BoardManager.Instance.StartCoroutine(sentrySlot.Card.Die(false, null, true));
 										sniperAttacking = true;
 										return false;
 									}
 									return true;
 								}else if(attackSlots.Count > 1 && otherCard.Slot == attackSlots.ElementAt(1))
 								{
-									if (configBrittleSentryValue && tmp.Card.HasAbility(Ability.Brittle))
+									if (configBrittleSentryValue && sentrySlot.Card.HasAbility(Ability.Brittle))
 									{
-										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(tmp, otherCard.Slot, 0.1f));
-										BoardManager.Instance.StartCoroutine(tmp.Card.Die(false, null, true));
+										BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(sentrySlot, otherCard.Slot, 0.1f));
+										BoardManager.Instance.StartCoroutine(sentrySlot.Card.Die(false, null, true));
 										sniperAttacking = true;
 										return false;
 									}
@@ -953,18 +953,18 @@ namespace VAP
 							}
 							return false;
 						}
-						else if(tmp.Card.HasAbility(Ability.AllStrike))
+						else if(sentrySlot.Card.HasAbility(Ability.AllStrike))
 						{
-							return !tmp.Card.Dead && !otherCard.Dead;
+							return !sentrySlot.Card.Dead && !otherCard.Dead;
 						}
-						else if(!tmp.Card.Dead && !otherCard.Dead)
+						else if(!sentrySlot.Card.Dead && !otherCard.Dead)
 						{
-							if(otherCard.Slot == tmp.opposingSlot)
+							if(otherCard.Slot == sentrySlot.opposingSlot)
 							{
-								if (configBrittleSentryValue && tmp.Card.HasAbility(Ability.Brittle))
+								if (configBrittleSentryValue && sentrySlot.Card.HasAbility(Ability.Brittle))
 								{
-									BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(tmp, otherCard.Slot, 0.1f));
-									BoardManager.Instance.StartCoroutine(tmp.Card.Die(false, null, true));
+									BoardManager.Instance.StartCoroutine(CombatPhaseManager.Instance.SlotAttackSlot(sentrySlot, otherCard.Slot, 0.1f));
+									BoardManager.Instance.StartCoroutine(sentrySlot.Card.Die(false, null, true));
 									sniperAttacking = true;
 									return false;
 								}
